@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Linq;
 using UnityEditor;
+using UnityEditor.Modules;
 using UnityEditor.PSM;
 using UnityEditor.Utils;
 using UnityEngine;
@@ -15,7 +16,7 @@ using Debug = UnityEngine.Debug;
 
 namespace UnityEditor.PSM
 {
-internal class PostProcessPSM
+internal class PostProcessPSM : IBuildPostprocessor
 {
 	class Progress
 	{
