@@ -88,8 +88,9 @@ static class SdkTool
                 return 0;
             case "-launch_unity":
                 Need(a, 2, "-launch_unity device name");
-                Existing(Path.Combine(Device(a[0]), "apps", a[1]));
-                File.WriteAllText(Path.Combine(Device(a[0]), "running"), a[1]);
+                var device = Device(a[0]);
+                Existing(Path.Combine(device, "apps", a[1]));
+                File.WriteAllText(Path.Combine(device, "running"), a[1]);
                 Console.WriteLine("launched " + a[1]);
                 return 0;
 
