@@ -84,7 +84,6 @@ namespace UnityEditor.Utils
                 program.Kill();
                 throw;
             }
-            program.WaitForExit(-1);
 
             if (program.ExitCode != 0)
             {
