@@ -45,8 +45,8 @@ public class BuildJobTests
             w.Build(PSMBuildSubtarget.Development, BuildOptions.Development | BuildOptions.AutoRunPlayer, Path.Combine(w.Root, "out", "My Game!"));
 
             var log = w.Log.ToString();
-            Assert.Contains("0\nserver null, proxy 127.0.0.1:3128", log.Replace("\r", ""));
             Assert.Contains("1\nserver null, proxy 127.0.0.1:3128", log.Replace("\r", ""));
+            Assert.Contains("0\nserver null, proxy 127.0.0.1:3128", log.Replace("\r", ""));
             Assert.True(File.Exists(Path.Combine(w.Device, "keys", "_PSM_DEFAULT_.ktapp")));
             Assert.True(File.Exists(Path.Combine(w.Device, "apps", "MyGame", "Application", "Data", "level0")));
             Assert.Equal("MyGame", File.ReadAllText(Path.Combine(w.Device, "running")));
@@ -125,6 +125,12 @@ public class BuildJobTests
     {
         using (var w = new Workspace())
         {
+            // With no keys yet, the device is found to make them.
+            w.Build(PSMBuildSubtarget.Development, BuildOptions.Development | BuildOptions.InstallInBuildFolder, Path.Combine(w.Root, "first", "Game"));
+            Assert.True(File.Exists(Path.Combine(w.Root, "first", "Game.psdp")));
+            Directory.Delete(w.StagingArea, true);
+            w.MakeStagingArea();
+
             w.Build(PSMBuildSubtarget.Development, BuildOptions.Development, Path.Combine(w.Root, "out", "Game"));
             Directory.Delete(w.StagingArea, true);
             w.MakeStagingArea();

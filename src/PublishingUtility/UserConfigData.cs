@@ -64,7 +64,7 @@ namespace PublishingUtility
                     Console.WriteLine(path + " does not exist.");
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is UnityException))
             {
                 throw new UnityException(string.Format("Failed to load {0}.\n\n", path) + e.Message);
             }

@@ -74,7 +74,7 @@ static class SdkTool
             case "-check_appexekey":
                 Need(a, 6, "-check_appexekey device project server proxy port publisherKey");
                 Existing(a[5]);
-                Console.WriteLine(File.Exists(Path.Combine(Device(a[0]), "keys", a[1] + ".ktapp")) ? "1" : "0");
+                Console.WriteLine(File.Exists(Path.Combine(Device(a[0]), "keys", a[1] + ".ktapp")) ? "0" : "1");
                 Console.WriteLine("server " + a[2] + ", proxy " + a[3] + ":" + a[4]);
                 return 0;
             case "-kill":

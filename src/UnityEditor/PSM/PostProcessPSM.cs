@@ -394,8 +394,8 @@ internal class PostProcessPSM : IBuildPostprocessor
 			return;
 		}
 		
-		// Live development mode never looks for a device, so the key getters get a null device. If
-		// a key file is missing, UpdateKeys then reads device.Serial and throws.
+		// Live development mode looks for no device, so the key getters get a null device. If a
+		// key file is missing, UpdateKeys then looks for the device to make the keys for.
 		if (isLiveDevMode)
 		{
 			pubkey = GetPubkey(null, projectName);
@@ -987,9 +987,9 @@ internal class PostProcessPSM : IBuildPostprocessor
 		
 		var psmReturnCode = checkAppexekey.Split(new char[] {'\r', '\n'});
 
-		// The first output line is the tool's return code; any value other than "0" counts as
-		// registered. Empty output splits to one empty string, which also reads as registered.
-		return !psmReturnCode[0].Trim().Equals("0");
+		// The first output line is the tool's return code; only "0" counts as registered. Empty
+		// output splits to one empty string, which reads as not registered.
+		return psmReturnCode[0].Trim().Equals("0");
 	}
 
 	void reset(Device device)
@@ -1198,6 +1198,9 @@ internal class PostProcessPSM : IBuildPostprocessor
 
 	void UpdateKeys(Device device, string projectName)
 	{
+		if (device == null)
+			device = ListDevices(progress);
+
 		if (!PsmDeviceTool.IsServerRunning())
 			PsmDeviceTool.StartServer(null);
 		

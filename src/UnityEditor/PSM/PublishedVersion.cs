@@ -119,8 +119,10 @@ namespace UnityEditor.PSM
         // The passed callback is invoked when the requests are done.
         public void RequestPublishedInfo(DoneCallback cb)
         {
-            // Cleared first so that callers see Pending while a new fetch is running.
+            // Cleared first so that callers see Pending while a new fetch is running, and so that
+            // the new tables replace the old entries.
             m_RetrievedInfo = false;
+            m_RuntimeVersions.Clear();
             callback = cb;
 
             CsvRequest csvRequest = new CsvRequest();
