@@ -76,10 +76,10 @@ namespace PublishingUtility
         public static string ProtectText(string text)
         {
             // Encrypt text:
-            byte[] cipherText = System.Text.Encoding.UTF8.GetBytes(text);
+            byte[] plainBytes = System.Text.Encoding.UTF8.GetBytes(text);
             // CurrentUser scope means only the same user account on the same machine can unprotect
             // the result.
-            byte[] secret = ProtectedData.Protect(cipherText, entropy, DataProtectionScope.CurrentUser);
+            byte[] secret = ProtectedData.Protect(plainBytes, entropy, DataProtectionScope.CurrentUser);
 
             // Base64 encoding lets the encrypted bytes be stored as XML element text.
             string resultText = Convert.ToBase64String(secret);
@@ -94,9 +94,9 @@ namespace PublishingUtility
             try
             {
                 byte[] secret = Convert.FromBase64String(text);
-                byte[] cipherText = ProtectedData.Unprotect(secret, entropy, DataProtectionScope.CurrentUser);
+                byte[] plainBytes = ProtectedData.Unprotect(secret, entropy, DataProtectionScope.CurrentUser);
 
-                resultText = System.Text.Encoding.UTF8.GetString(cipherText);
+                resultText = System.Text.Encoding.UTF8.GetString(plainBytes);
             }
             catch (Exception e)
             {

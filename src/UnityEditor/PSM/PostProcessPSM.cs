@@ -227,23 +227,22 @@ internal class PostProcessPSM : IBuildPostprocessor
 		{
 			EditorUtility.DisplayDialog("EndUserRuntimeQA", "This will create an EndUserRuntime QA package", "Ok");
 
-			// These fixed names pin the QA package to a single title; eboot_bin is a project file
-			// name, not a binary.
-			var eboot_bin = "EndUserRuntime-PCSI00010.gp4p";
-			var ipworks_name = "IP9100-PCSI00010_00-UNITYRUNTIME0000";
+			// These fixed names pin the QA package to a single title.
+			var gp4pProject = "EndUserRuntime-PCSI00010.gp4p";
+			var packageName = "IP9100-PCSI00010_00-UNITYRUNTIME0000";
 
 			// MAKE SURE THE EUR IS IN THE FOLDER
 			eurPath = Path.Combine(stagingArea, "EndUserRuntime").Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
 			FileUtil.CopyFileOrDirectory(Path.Combine(playerPackage, "EndUserRuntime"), Path.Combine(stagingArea, "EndUserRuntime"));	
 
 			// MAKE SURE WE COPY THE GP4P FILE TOO
-			FileUtil.CopyFileOrDirectory(Path.Combine(playerPackage, eboot_bin), Path.Combine(stagingArea, eboot_bin));
+			FileUtil.CopyFileOrDirectory(Path.Combine(playerPackage, gp4pProject), Path.Combine(stagingArea, gp4pProject));
 
 			// IT'S IMPORTANT TO CHANGE THE CONTRUCTION OF APPLICATION HERE TO USE THE
 			// ORIGINAL MANAGED DLL'S VERSUS THE ENCRYPTED ONES.
 			FileUtil.MoveFileOrDirectory(Path.Combine(eurPath, "managed-orig"), Path.Combine(applicationData, "managed"));
 
-			eboot_bin = Path.Combine(stagingArea, eboot_bin);
+			gp4pProject = Path.Combine(stagingArea, gp4pProject);
 			FileUtil.DeleteFileOrDirectory(edataList);
 			FileUtil.MoveFileOrDirectory(CreateEdataList(applicationData), edataList);
 
@@ -320,7 +319,7 @@ internal class PostProcessPSM : IBuildPostprocessor
 					"-gfa",
 					eurElement,
 					Path.GetFileName(eurElement),
-					eboot_bin
+					gp4pProject
 				};
 
 				RunCommand(psp2PubCmdPath, args,
@@ -341,7 +340,7 @@ internal class PostProcessPSM : IBuildPostprocessor
 					"-gfa",
 					eurElement,
 					fname,
-					eboot_bin
+					gp4pProject
 				};
 					
 				RunCommand(psp2PubCmdPath, args2,
@@ -357,10 +356,10 @@ internal class PostProcessPSM : IBuildPostprocessor
 			FileUtil.DeleteFileOrDirectory(packageDir);
 			Directory.CreateDirectory(packageDir);
 
-			var pkgpath = Path.ChangeExtension(Path.Combine(packageDir, ipworks_name), "pkg");
+			var pkgpath = Path.ChangeExtension(Path.Combine(packageDir, packageName), "pkg");
 			var args3 = new string[] {
 				"-c",
-				eboot_bin,
+				gp4pProject,
 				string.Format("\"{0}\"", pkgpath)
 			};
 
@@ -641,17 +640,17 @@ internal class PostProcessPSM : IBuildPostprocessor
 		// changed.
 		Directory.SetCurrentDirectory(stagingArea);
 		var subdirs = Directory.GetDirectories(".");
-		var toRelPath = new List<string>();
+		var relativePaths = new List<string>();
 		foreach (var dir in subdirs)
 		{
-			toRelPath.AddRange(Directory.GetFiles(Path.GetFileName(dir), "*", SearchOption.AllDirectories));
+			relativePaths.AddRange(Directory.GetFiles(Path.GetFileName(dir), "*", SearchOption.AllDirectories));
 		}
 
 		Directory.SetCurrentDirectory(oldDir);
 
 		// Create the final content that needs to go in the file
 		var contents = new StringBuilder();
-		var pwdFiles = toRelPath.ToArray();
+		var pwdFiles = relativePaths.ToArray();
 		foreach (var f in pwdFiles)
 		{
 			contents.Append(f);
@@ -940,8 +939,8 @@ internal class PostProcessPSM : IBuildPostprocessor
 	string GetTargetkdbg(Device device, string projectName)
 	{
 		// Target keys are stored per project and per device: "<projectName>/<serial>.ktapp".
-		var khappFilename = System.IO.Path.Combine(projectName, string.Format("{0}.ktapp", device.Serial));
-		var targetAppsKey = System.IO.Path.Combine(Path.Combine(appData, targetAppsKeyPath), khappFilename);
+		var targetAppKeyFilename = System.IO.Path.Combine(projectName, string.Format("{0}.ktapp", device.Serial));
+		var targetAppsKey = System.IO.Path.Combine(Path.Combine(appData, targetAppsKeyPath), targetAppKeyFilename);
 		UnityEngine.Debug.Log("targetAppsKey = " + targetAppsKey);
 		
 		if (!File.Exists(targetAppsKey))

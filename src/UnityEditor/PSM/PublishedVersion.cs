@@ -259,24 +259,24 @@ namespace UnityEditor.PSM
                 // Blank lines become one-column rows and are skipped here.
                 if (values.Count < 2)
                     continue;
-                string psdVersion = values[0];
+                string psmVersion = values[0];
                 string runtime = values[1];
                 // The first row for a version wins, and later duplicates are only logged.
-                if (m_RuntimeVersions.ContainsKey(psdVersion))
+                if (m_RuntimeVersions.ContainsKey(psmVersion))
                 {
-                    Console.WriteLine(string.Format("Error: PSM version '{0}' already defined.", psdVersion));
+                    Console.WriteLine(string.Format("Error: PSM version '{0}' already defined.", psmVersion));
                     continue;
                 }
 
                 RuntimeVersion version = new RuntimeVersion();
-                version.version = psdVersion;
+                version.version = psmVersion;
                 version.runtime = runtime;
                 // Everything listed in the published table starts as Developer. The master table
                 // below may raise an entry to Submission.
                 version.availability = Availability.Developer;
                 if (values.Count > 2)
                     version.url = values[2];
-                m_RuntimeVersions[psdVersion] = version;
+                m_RuntimeVersions[psmVersion] = version;
             }
 
             // This runs on the thread-pool thread that finished the first download.
