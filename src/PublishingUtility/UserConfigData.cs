@@ -82,8 +82,7 @@ namespace PublishingUtility
             byte[] secret = ProtectedData.Protect(plainBytes, entropy, DataProtectionScope.CurrentUser);
 
             // Base64 encoding lets the encrypted bytes be stored as XML element text.
-            string resultText = Convert.ToBase64String(secret);
-            return resultText;
+            return Convert.ToBase64String(secret);
         }
 
         public static string UnprotectText(string text)
@@ -140,11 +139,11 @@ namespace PublishingUtility
         /// </summary>
         public string GetElementInnerText(XmlElement node, string tag)
         {
-            foreach (var child in node.ChildNodes)
+            foreach (XmlNode child in node.ChildNodes)
             {
-                if (child is XmlElement && ((XmlElement)child).Name == tag)
+                if (child is XmlElement && child.Name == tag)
                 {
-                    return ((XmlElement)child).InnerText;
+                    return child.InnerText;
                 }
             }
             return string.Empty;

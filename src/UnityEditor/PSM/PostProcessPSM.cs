@@ -538,18 +538,17 @@ internal class PostProcessPSM : IBuildPostprocessor
 			var element = node as XmlElement;
 			if (element != null && element.Name == "unity")
 			{
-				var unityElement = element;
-				foreach (var unityNode in unityElement.ChildNodes)
+				foreach (var unityNode in element.ChildNodes)
 				{
 					var unityUserElement = (XmlElement)unityNode;
 					if (unityUserElement.Name == "unity_original_runtime_version")
 					{
-						((XmlElement)unityNode).SetAttribute("value", unityVersion);
+						unityUserElement.SetAttribute("value", unityVersion);
 
 					}
 					if (unityUserElement.Name == "app_ver")
 					{
-						((XmlElement)unityNode).SetAttribute("value", appVer);
+						unityUserElement.SetAttribute("value", appVer);
 					}
 				}
 			}
@@ -650,8 +649,7 @@ internal class PostProcessPSM : IBuildPostprocessor
 
 		// Create the final content that needs to go in the file
 		var contents = new StringBuilder();
-		var pwdFiles = relativePaths.ToArray();
-		foreach (var f in pwdFiles)
+		foreach (var f in relativePaths)
 		{
 			contents.Append(f);
 			contents.Append(", ");

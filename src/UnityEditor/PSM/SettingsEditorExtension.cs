@@ -34,7 +34,7 @@ namespace UnityEditor.PSM
         {
             // The label gives the expected image size and format. Passing false keeps scene
             // objects from being assigned.
-            m_SplashScreen.objectReferenceValue = EditorGUILayout.ObjectField(EditorGUIUtility.TextContent("854x480, 8bit palette"), (UnityEngine.Texture2D)m_SplashScreen.objectReferenceValue, typeof(UnityEngine.Texture2D), false);
+            m_SplashScreen.objectReferenceValue = EditorGUILayout.ObjectField(EditorGUIUtility.TextContent("854x480, 8bit palette"), m_SplashScreen.objectReferenceValue, typeof(UnityEngine.Texture2D), false);
             EditorGUILayout.Space();
         }
 
